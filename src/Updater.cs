@@ -122,10 +122,14 @@ class Updater
         using (var f = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
         {
             uint ret;
-            // This control code asks for the file to be made sparse; the return value is ignored,
-            // so on a file system without sparse files SetLength simply makes an ordinary file.
-            DeviceIoControl(f.SafeFileHandle, 0x000900c4, IntPtr.Zero, 0,
-                            IntPtr.Zero, 0, out ret, IntPtr.Zero);
+            // This control code asks for the file to be made sparse; the result and any failure
+            // (no kernel32 under Mono) are ignored, so SetLength then makes an ordinary file.
+            try
+            {
+                DeviceIoControl(f.SafeFileHandle, 0x000900c4, IntPtr.Zero, 0,
+                                IntPtr.Zero, 0, out ret, IntPtr.Zero);
+            }
+            catch { }
             f.SetLength(size);
         }
     }
@@ -702,7 +706,7 @@ class Updater
         Directory.CreateDirectory(installDir);
         Directory.CreateDirectory(tmpDir);
         LoadHashCache();
-        string root = Path.GetFullPath(installDir).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(installDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var changed = new List<Dictionary<string, object>>();
         var wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (Dictionary<string, object> fe in files)
