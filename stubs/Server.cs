@@ -1,7 +1,7 @@
 // Stand-in for the game's server, which can't be had here: not the real service. It serves one
 // build folder to the launcher as shared/DESIGN.md lays out (sign-in and token refresh, the
-// launcher check, manifests with gz and block maps, ranged blob downloads, /stats), keeping
-// everything in memory and printing one line per request.
+// launcher check, manifests with gz and block maps, ranged blob downloads, /stats), keeping the build
+// in memory and printing one line per request.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,7 +23,7 @@ class StandInServer
     readonly Dictionary<string, byte[]> blobs = new Dictionary<string, byte[]>();
     readonly Dictionary<string, object> manifest = new Dictionary<string, object>();
     readonly Dictionary<string, object> launcher = new Dictionary<string, object> { { "version", 0 } };
-    byte[] launcherBytes;
+    string launcherFile;
     public double TokenSeconds = 3600;
     public readonly string Url;
 
@@ -75,9 +75,10 @@ class StandInServer
 
     public void OfferLauncher(string file, int version)
     {
-        launcherBytes = File.ReadAllBytes(file);
+        byte[] b = File.ReadAllBytes(file);
         launcher["version"] = version; launcher["path"] = "/launcher/file";
-        launcher["sha256"] = Sha(launcherBytes); launcher["size"] = launcherBytes.Length;
+        launcher["sha256"] = Sha(b); launcher["size"] = b.Length;
+        launcherFile = file;
     }
 
     public void Stop() { listener.Close(); }
@@ -166,7 +167,7 @@ class StandInServer
                     else { code = 401; reply = Message("Please sign in again."); }
             }
             else if (p == "/launcher") reply = launcher;
-            else if (p == "/launcher/file" && launcherBytes != null) bytes = launcherBytes;
+            else if (p == "/launcher/file" && launcherFile != null) bytes = File.ReadAllBytes(launcherFile);
             else if (p == "/manifest" || p.StartsWith("/blobs/") || p == "/stats")
             {
                 if (!Authorized(rq)) { code = 401; reply = Message("Please sign in again."); }
