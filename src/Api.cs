@@ -46,16 +46,16 @@ class Api
         rq.Method = verb; rq.UserAgent = Agent; rq.Timeout = 15000; rq.Proxy = null;
         if (auth && Access != null) rq.Headers["Authorization"] = "Bearer " + Access;
 
-        if (body != null)
-        {
-            byte[] data = Encoding.UTF8.GetBytes(json.Serialize(body));
-            rq.ContentType = "application/json";
-            rq.ContentLength = data.Length;
-            using (Stream s = rq.GetRequestStream()) s.Write(data, 0, data.Length);
-        }
-
         try
         {
+            // The body is sent inside the try, since a refused connection surfaces here first.
+            if (body != null)
+            {
+                byte[] data = Encoding.UTF8.GetBytes(json.Serialize(body));
+                rq.ContentType = "application/json";
+                rq.ContentLength = data.Length;
+                using (Stream s = rq.GetRequestStream()) s.Write(data, 0, data.Length);
+            }
             using (HttpWebResponse r = (HttpWebResponse)rq.GetResponse())
             using (StreamReader sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
                 return json.Deserialize<Dictionary<string, object>>(sr.ReadToEnd());

@@ -123,7 +123,7 @@ static class Help
 
     public static Process Run(string dir, string args)
     {
-        var p = new ProcessStartInfo("mono", "Launcher.exe " + args) { WorkingDirectory = dir, UseShellExecute = false };
+        var p = new ProcessStartInfo("mono", Path.Combine(dir, "Launcher.exe") + " " + args) { WorkingDirectory = dir, UseShellExecute = false };
         p.EnvironmentVariables["XDG_DATA_HOME"] = dir;
         return Process.Start(p);
     }

@@ -116,6 +116,7 @@ public class UpdateTests
         f.SignIn(User, Password);
         var man = Manifest(f);
         s.Stop();
+        Assert.Equal(0, Assert.Throws<ApiError>(() => f.SignIn(User, Password)).Code);   // nothing listens
         var other = Serve(Build("b1", Noise(1 << 20, 5)));
         f.api.Base = other.Url;   // a server that knows neither token: refresh can't cure the 401
         var e = Assert.Throws<ApiError>(() => new Updater(f.api, NewDir()).Run(man));
