@@ -141,6 +141,7 @@ public class WindowTests
         Until(() => On(f, () => f.message.Text) == "Wrong email or password.");
         On(f, () => { f.password.Text = Password; f.signInButton.PerformClick(); return 0; });
         Until(() => On(f, () => f.tabs.SelectedTab == f.game));
+        Until(() => On(f, () => f.status.Text) == "Up to date: build b1");   // no update left running
         On(f, () => { f.Close(); return 0; });
         s.Stop();
     }
