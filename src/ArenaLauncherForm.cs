@@ -100,7 +100,7 @@ internal class ArenaLauncherForm : Form {
       if (v <= LauncherProgram.LauncherVersion) return;
       byte[] b = api.GetBytes(Convert.ToString(l["path"]), Convert.ToInt64(l["size"]));
       string sha;
-      using (var h = SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant();
+      using (var h = SHA256.Create()) sha = Updater.Hex(h.ComputeHash(b));
       if (sha != Convert.ToString(l["sha256"])) throw new IOException("the download of version " + v + " failed its SHA-256 check");
       string exe = Application.ExecutablePath;
       File.WriteAllBytes(exe + ".new", b);

@@ -55,7 +55,7 @@ class Updater
 
     // ---------------------------------------------------------------- hashing
 
-    static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
+    internal static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
 
     public string Sha256(string path, bool count)
     {

@@ -71,6 +71,13 @@ static class Help
         return f;
     }
 
+    public static ArenaLauncherForm SignedIn(StandInServer s)
+    {
+        var f = Form(s);
+        f.SignIn(User, Password);
+        return f;
+    }
+
     // The window on its own UI thread, shown; T runs a call on that thread.
     public static ArenaLauncherForm Show(StandInServer s, string installDir)
     {

@@ -41,8 +41,7 @@ public class UpdateTests
     {
         var build = Build("b1", Noise(3 << 20, 1));
         var s = Serve(build);
-        var f = Form(s);
-        f.SignIn(User, Password);
+        var f = SignedIn(s);
         var dir = NewDir();
         var stats = new Updater(f.api, dir).Run(Manifest(f));
         SameFiles(build, dir);
@@ -57,8 +56,7 @@ public class UpdateTests
     {
         var big = Noise(3 << 20, 2);
         var s = Serve(Build("b1", big));
-        var f = Form(s);
-        f.SignIn(User, Password);
+        var f = SignedIn(s);
         var dir = NewDir();
         new Updater(f.api, dir).Run(Manifest(f));
         s.Stop();
@@ -79,8 +77,7 @@ public class UpdateTests
     {
         var build = Build("b1", Noise(24 << 20, 3));
         var s = Serve(build);
-        var f = Form(s);
-        f.SignIn(User, Password);
+        var f = SignedIn(s);
         var dir = NewDir();
         var u = new Updater(f.api, dir);
         new Thread(delegate() { while (Interlocked.Read(ref u.FetchDone) < 1 << 20) Thread.Yield(); u.Cancel = true; }) { IsBackground = true }.Start();
@@ -97,8 +94,7 @@ public class UpdateTests
         var build = Build("b1", Noise(1 << 20, 4));
         var s = Serve(build);
         s.TokenSeconds = 1;
-        var f = Form(s);
-        f.SignIn(User, Password);
+        var f = SignedIn(s);
         var man = Manifest(f);
         Thread.Sleep(1500);
         var dir = NewDir();
