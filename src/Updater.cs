@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Security;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -87,6 +88,8 @@ class Updater
     { return d.ContainsKey(k) && d[k] != null ? Convert.ToString(d[k]) : null; }
     static Dictionary<string, object> Obj(Dictionary<string, object> d, string k)
     { return d.ContainsKey(k) ? d[k] as Dictionary<string, object> : null; }
+    // A hash names a file in the download folder, so it must be 64 hex digits and nothing else.
+    static bool IsSha(string s) { return s != null && Regex.IsMatch(s, @"\A[0-9a-fA-F]{64}\z"); }
 
     class BlockMap { public long Size; public ulong[] Hash; }
     class BadBlockMap : Exception { public BadBlockMap(string m) : base(m) { } }
@@ -525,7 +528,7 @@ class Updater
                 // with nothing received end the job.
                 if (done > from0) tries = 0;      // it made progress: start counting again
                 if (++tries >= MaxTries)
-                    throw new IOException("The download keeps failing (" + e.Message + "). Check your connection and press Retry: what has arrived is kept.");
+                    throw new NetworkDown("The download keeps failing (" + e.Message + "). Check your connection and press Retry: what has arrived is kept.");
                 Interlocked.Increment(ref Stats.Retries);
                 Log("retry " + tries + " at " + (j.From + done) + ": " + e.GetType().Name + " " + e.Message);
                 // The wait doubles with each try: 2, 4, 8, 16, then 30 seconds, checked every 100
@@ -720,12 +723,13 @@ class Updater
             // outside it stops the update.
             if (!Path.GetFullPath(dst).StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("bad path in manifest: " + rel);
-            if (sha == null || sha.Length != 64) throw new Exception("bad entry in manifest: " + rel);
+            if (!IsSha(sha)) throw new Exception("bad entry in manifest: " + rel);
             Stats.InstallBytes += size;
             // The names of the part files still needed are kept so that the cleanup below deletes
             // only left-overs.
             wanted.Add(sha + ".part");
             var gz = Obj(fe, "gz");
+            if (gz != null && !IsSha(Str(gz, "sha256"))) throw new Exception("bad entry in manifest: " + rel);
             if (gz != null) wanted.Add(Str(gz, "sha256") + ".gz.part");
             if (File.Exists(dst) && new FileInfo(dst).Length == size && InstalledHash(dst, rel) == sha)
                 continue;

@@ -123,6 +123,9 @@ public class UpdateTests
         var outside = new Dictionary<string, object> { { "build_id", "x" }, { "blob_url", "/blobs/{prefix}/{sha256}" }, { "files", new ArrayList {
             new Dictionary<string, object> { { "path", "../evil.txt" }, { "size", 1 }, { "sha256", new string('a', 64) } } } } };
         Assert.StartsWith("bad path in manifest", Assert.Throws<Exception>(() => new Updater(f.api, NewDir()).Run(outside)).Message);
+        var entry = (Dictionary<string, object>)((ArrayList)outside["files"])[0];
+        entry["path"] = "a.txt"; entry["gz"] = new Dictionary<string, object> { { "sha256", "x/y" }, { "size", 1 } };
+        Assert.StartsWith("bad entry in manifest", Assert.Throws<Exception>(() => new Updater(f.api, NewDir()).Run(outside)).Message);
     }
 }
 
