@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.IO;
 using System.Text;
-using System.Threading;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 
