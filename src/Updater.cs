@@ -187,7 +187,7 @@ class Updater
     byte[] SubHashes(string path, long size)
     {
         // MD5 of every sub-block, read in 16 MB segments in parallel.
-        long nsubs = ((size + Sub - 1) / Sub);
+        long nsubs = (size + Sub - 1) / Sub;
         // There are 16 MD5 bytes per sub-block. A 10000-byte file has 3 sub-blocks, giving 48
         // bytes.
         var res = new byte[nsubs * 16];
@@ -233,7 +233,7 @@ class Updater
                             var h = md5.ComputeHash(buf, p, Math.Min(Sub, n - p));
                             // A segment is 16 MB, a whole multiple of Sub, so every sub-block
                             // except possibly the last one of the file is hashed in full.
-                            Buffer.BlockCopy(h, 0, outp, (int)(((from + p) / Sub)) * 16, 16);
+                            Buffer.BlockCopy(h, 0, outp, (int)((from + p) / Sub) * 16, 16);
                         }
                         from += n;
                         Interlocked.Add(ref WorkDone, n);
@@ -367,11 +367,11 @@ class Updater
                 long have = subs.Length / 16;
                 for (int i = 0; i < n; i++)
                 {
-                    long first = i * 16L;
+                    long first = (long)i * SubsPerBlock;
                     // The last block of a file may hold fewer than 16 sub-blocks. A 100000-byte
                     // file has 25 sub-blocks, so block 1 is hashed over the 9 sub-blocks from 16
                     // to 24.
-                    int cnt = (int)Math.Min(16, have - first);
+                    int cnt = (int)Math.Min(SubsPerBlock, have - first);
                     if (Composite(md5, subs, first, cnt) == p.Map.Hash[i])
                     {
                         done[i] = true;
@@ -433,7 +433,7 @@ class Updater
                                 break;
                             cnt++;
                         }
-                        int len = (int)((long)cnt * Block);
+                        int len = cnt * Block;
                         int gotn = 0;
                         src.Position = at;
                         while (gotn < len)
@@ -450,9 +450,9 @@ class Updater
                             part.Position = (long)i * Block;
                             part.Write(buf, 0, len);
                             for (int k = 0; k < cnt; k++) done[i + k] = true;
-                            Interlocked.Add(ref Stats.Reused, (long)len);
+                            Interlocked.Add(ref Stats.Reused, len);
                         }
-                        Interlocked.Add(ref WorkDone, (long)len);
+                        Interlocked.Add(ref WorkDone, len);
                         i += cnt;
                     }
                 }
