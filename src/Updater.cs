@@ -191,13 +191,12 @@ class Updater
         // There are 16 MD5 bytes per sub-block. A 10000-byte file has 3 sub-blocks, giving 48
         // bytes.
         var res = new byte[nsubs * 16];
-        // 4 MB times 4 is 16 MB, which is a whole number of 4 KB sub-blocks, so no sub-block spans
-        // two segments.
-        long Seg = (1L << 22) * 4;                      // 16 MB per task
-        long segs = (size + Seg - 1) / Seg;
+        // 16 MB is a whole number of 4 KB sub-blocks, so no sub-block spans two segments.
+        long seg = 16L << 20;                           // 16 MB per task
+        long segs = (size + seg - 1) / seg;
         try
         {
-            SubHashSegments(path, size, res, Seg, segs);
+            SubHashSegments(path, size, res, seg, segs);
         }
         catch (AggregateException e)
         {
@@ -208,7 +207,7 @@ class Updater
         return res;
     }
 
-    void SubHashSegments(string path, long size, byte[] outp, long Seg, long segs)
+    void SubHashSegments(string path, long size, byte[] outp, long seg, long segs)
     {
         Parallel.For(0, segs, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min(4, Environment.ProcessorCount)) },
             delegate(long s)
@@ -217,8 +216,8 @@ class Updater
                 using (var f = new FileStream(path, FileMode.Open, FileAccess.Read,
                                               FileShare.ReadWrite, Block, FileOptions.SequentialScan))
                 {
-                    long from = s * Seg;
-                    long end = Math.Min(size, from + Seg);
+                    long from = s * seg;
+                    long end = Math.Min(size, from + seg);
                     f.Position = from;
                     var buf = new byte[1 << 20];
                     while (from < end)
