@@ -745,19 +745,16 @@ class Updater
         long need = 0;
         foreach (var fe in changed)
             need += Convert.ToInt64(fe["size"]) + (Obj(fe, "gz") != null ? Convert.ToInt64(Obj(fe, "gz")["size"]) : 0);
-        string notEnough;
         // Space is checked only when nothing is left from before, since partial downloads already
         // hold part of the space needed. 64 MB is kept in reserve.
         if (Directory.GetFiles(tmpDir).Length == 0)
         {
             long free = -1;
             try { free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(installDir))).AvailableFreeSpace; } catch { }
-            notEnough = free >= 0 && free < need + (64L << 20)
-                ? string.Format("Not enough free disk space: the update needs {0:0.0} GB free and there is {1:0.0} GB.",
-                                need / 1073741824.0, free / 1073741824.0) : null;
+            if (free >= 0 && free < need + (64L << 20))
+                throw new IOException(string.Format("Not enough free disk space: the update needs {0:0.0} GB free and there is {1:0.0} GB.",
+                                                    need / 1073741824.0, free / 1073741824.0));
         }
-        else notEnough = null;
-        if (notEnough != null) throw new IOException(notEnough);
 
         var plans = new List<Plan>();
         var bySha = new Dictionary<string, Plan>();
